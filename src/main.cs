@@ -48,7 +48,7 @@ namespace EclipseBuild
 			}
 			
 			// An exception from any file rewrite, or from starting make, lands in the catch below,
-			// and make is then never run.
+			// and make is then never run. The program exits with make's exit code, or 1 after an error.
 			try
 			{
 				ParseFiles(Directory.GetCurrentDirectory());
@@ -74,11 +74,13 @@ namespace EclipseBuild
 				// WaitForExit without a timeout also waits until both redirected streams reach end
 				// of stream, so no output is lost.
 				makeProc.WaitForExit();
+				Environment.ExitCode = makeProc.ExitCode;
 			}
 			catch (Exception e) //main point of failure is when converting the makefile paths
 			{
 				Console.WriteLine("*** An error occured while parsing makefiles ***");
 				Console.WriteLine(e.Message);
+				Environment.ExitCode = 1;
 			}
 		}
 
@@ -143,13 +145,13 @@ namespace EclipseBuild
 			
 			for (int i = 0; i < makefile.Length; i++)
 			{
-				// This is an else-if, so a line holding both a drive path and the compiler name
-				// gets only the path conversion and no '@'.
-				if (makefile[i].Contains(":/"))
+				// Each drive path in the line is converted, then '@' is added before the compiler
+				// name.
+				while (makefile[i].Contains(":/"))
 				{
 					// If ":/" sits at index 0, atPos - 1 is -1 and the indexing throws. That
 					// aborts the whole run through the catch in Main.
-					atPos = makefile[i].IndexOf(":/"); //only the first path in the line is converted
+					atPos = makefile[i].IndexOf(":/"); //the first path left in the line is converted
 					char driveLetter = makefile[i][atPos - 1]; //take the 1st character before ':' which is the drive, e.g. C:/path/to/dir
 					
 					beforeNew = makefile[i].Substring(0, atPos - 1);
@@ -160,7 +162,7 @@ namespace EclipseBuild
 					
 					makefile[i] = fixedLine;
 				}
-				else if (makefile[i].Contains(GCC))
+				if (makefile[i].Contains(GCC))
 				{
 					atPos = makefile[i].IndexOf(GCC); //add @ before SDE, so it is not echoed
 					
@@ -278,7 +280,7 @@ namespace EclipseBuild
 							beforeNew = line[j].Substring(0, atPos - 1);
 							afterNew = line[j].Substring(atPos + 1, line[j].Length - atPos - 1);
 						
-							// Unlike the local makefile, every path token in the line is
+							// As in the local makefile, every path token in the line is
 							// converted, not only the first.
 							tempResult +=  beforeNew + "/cygdrive/" + type + afterNew + " ";
 						}

@@ -15,6 +15,7 @@ namespace EclipseBuild.Tests
 		static string STUBS_DIR = Path.GetFullPath(Path.Combine(BIN_DIR, "..", "..", "..", "..", "stubs"));
 		static string ERROR_MESSAGE = "*** An error occured while parsing makefiles ***";
 		string projectDir = Directory.CreateTempSubdirectory("eclipsebuild").FullName;
+		int exitCode;
 
 		public void Dispose()
 		{
@@ -37,7 +38,7 @@ namespace EclipseBuild.Tests
 			return File.ReadAllLines(Path.Combine(projectDir, name));
 		}
 
-		/*	Runs EclipseBuild.exe in the project folder and returns what it printed
+		/*	Runs EclipseBuild.exe in the project folder and returns what it printed; its exit code is kept in exitCode
 		 * 
 		 * 	args - the arguments, as a user types them
 		 * */
@@ -53,11 +54,12 @@ namespace EclipseBuild.Tests
 			proc.Start();
 			string output = proc.StandardOutput.ReadToEnd();
 			proc.WaitForExit();
+			exitCode = proc.ExitCode;
 			return output;
 		}
 
 		[Fact]
-		public void LocalMakefileGetsFirstDrivePathConvertedAndQuietCompiler()
+		public void LocalMakefileGetsEveryDrivePathConvertedAndQuietCompiler()
 		{
 			Write("src/subdir.mk",
 				"C_SRCS += \\",
@@ -70,10 +72,10 @@ namespace EclipseBuild.Tests
 
 			Assert.Equal(new string[] {
 				"C_SRCS += \\",
-				"/cygdrive/C/proj/src/a.c d:/other/b.c \\",
+				"/cygdrive/C/proj/src/a.c /cygdrive/d/other/b.c \\",
 				"src/%.o: ../src/%.c",
 				"\t@sde-gcc -O0 -c -o \"$@\" \"$<\"",
-				"\tsde-gcc -I\"/cygdrive/C/inc\" -c \"$<\"" }, Read("src/subdir.mk"));
+				"\t@sde-gcc -I\"/cygdrive/C/inc\" -c \"$<\"" }, Read("src/subdir.mk"));
 		}
 
 		[Fact]
@@ -115,11 +117,13 @@ namespace EclipseBuild.Tests
 		}
 
 		[Fact]
-		public void MakeRunsWithTheArgumentsAndItsOutputAndErrorsAreEchoed()
+		public void MakeRunsWithTheArgumentsAndItsOutputAndErrorsAndExitCodeArePassedOn()
 		{
 			Write("makefile",
 				"other:",
 				"\t@echo wrong target",
+				"fails:",
+				"\t@false",
 				"show:",
 				"\t@echo target $@ value $(VALUE)",
 				"\t@echo complaint >&2");
@@ -129,6 +133,11 @@ namespace EclipseBuild.Tests
 			Assert.Contains("target show value 42", output);
 			Assert.Contains("complaint", output);
 			Assert.DoesNotContain("wrong target", output);
+			Assert.Equal(0, exitCode);
+
+			Run("fails");
+
+			Assert.Equal(2, exitCode);
 		}
 
 		[Fact]
@@ -144,6 +153,7 @@ namespace EclipseBuild.Tests
 
 			Assert.StartsWith(ERROR_MESSAGE, output);
 			Assert.DoesNotContain("make ran", output);
+			Assert.Equal(1, exitCode);
 		}
 
 		[Fact]
