@@ -256,7 +256,7 @@ namespace EclipseBuild
 			string[] deps = File.ReadAllLines(file);
 			
 			string tempResult = "";
-			char type = ' ';
+			char driveLetter = ' ';
 			string beforeNew = "";
 			string afterNew = "";
 			
@@ -266,27 +266,27 @@ namespace EclipseBuild
 				{
 					// Tokens are rejoined with single spaces, so runs of spaces collapse. Tabs are
 					// kept inside tokens because only ' ' is a separator.
-					string[] line = deps[i].Split(new char[1] {' '}, StringSplitOptions.RemoveEmptyEntries); //split on space and remove empty entries
+					string[] splitLine = deps[i].Split(new char[1] {' '}, StringSplitOptions.RemoveEmptyEntries); //split on space and remove empty entries
 					
 					tempResult = "";
 					
-					for (int j = 0; j < line.Length; j++)
+					for (int j = 0; j < splitLine.Length; j++)
 					{
-						if (line[j].Contains(":/"))
+						if (splitLine[j].Contains(":/"))
 						{
-							atPos = line[j].IndexOf(":/");
-							type = line[j][atPos - 1];
+							atPos = splitLine[j].IndexOf(":/");
+							driveLetter = splitLine[j][atPos - 1];
 						
-							beforeNew = line[j].Substring(0, atPos - 1);
-							afterNew = line[j].Substring(atPos + 1, line[j].Length - atPos - 1);
+							beforeNew = splitLine[j].Substring(0, atPos - 1);
+							afterNew = splitLine[j].Substring(atPos + 1, splitLine[j].Length - atPos - 1);
 						
 							// As in the local makefile, every path token in the line is
 							// converted, not only the first.
-							tempResult +=  beforeNew + "/cygdrive/" + type + afterNew + " ";
+							tempResult +=  beforeNew + "/cygdrive/" + driveLetter + afterNew + " ";
 						}
 						else
 						{
-							tempResult += line[j] + " "; //do not replace anything, just add the same word with a space
+							tempResult += splitLine[j] + " "; //do not replace anything, just add the same word with a space
 						}
 					}
 					tempResult = tempResult.Trim(); //get rid of the white space at the end of the line
